@@ -66,6 +66,7 @@ public static class Dicionario
         Exatos.Clear();
         Trechos.Clear();
         PorPalavra.Clear();
+        SemPalavra = Array.Empty<int>();
         Memo.Limpar();
         Carregadas = 0;
         Ignoradas = 0;

@@ -308,7 +308,8 @@ public static class Regras
     /// palavra de resultado ou nome ambiguo seguido de sinal de placar.</summary>
     private static bool NaoEhClube(string nome, string? depois)
     {
-        // Only the first word of the name is checked. For example, "Vitória" followed by
+        // Resultado is checked with the first word of the name, Ambiguos with that word or the
+        // whole name, so "Santa Cruz" counts. For example, "Vitória" followed by
         // "convincente" or by "por 2" gives true, while an Ambiguos name needs a DepoisPlacar
         // match. With nothing after the name the result is false.
         if (string.IsNullOrEmpty(nome)) return false;
@@ -318,7 +319,7 @@ public static class Regras
         if (d.Length == 0) return false;   // sem o texto seguinte nao ha veredito
         bool jogo = DepoisPlacar.IsMatch(d);
         if (Resultado.Contains(primeira) && (jogo || PorPlacar.IsMatch(d))) return true;
-        return Ambiguos.Contains(primeira) && jogo;
+        return (Ambiguos.Contains(primeira) || Ambiguos.Contains(nome)) && jogo;
     }
 
     /// <summary>Cabecalho de relatorio que vem em caixa mista e gruda no nome de um clube do texto:
@@ -504,9 +505,9 @@ public static class Regras
         catch (RegexMatchTimeoutException)
         {
             Interlocked.Increment(ref Timeouts);
-            // Estouros is incremented atomically, and the timeout that reaches MaxEstouros
-            // switches the rule off.
-            if (Interlocked.Increment(ref r.Estouros) >= MaxEstouros && !r.Desligada)
+            // Estouros is incremented atomically, and only the timeout that reaches MaxEstouros
+            // switches the rule off, so two threads cannot both count and warn.
+            if (Interlocked.Increment(ref r.Estouros) == MaxEstouros)
             {
                 r.Desligada = true;
                 Interlocked.Increment(ref Desligadas);
