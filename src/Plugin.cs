@@ -16,7 +16,7 @@ namespace TraducaoLog;
 
 // Tradutor de texto de interface: aplica o dicionário e as regras nos setters de texto do jogo.
 // Cada gancho liga e desliga por config.txt sem mexer em código.
-[BepInPlugin("fm27.ptbr.traducaolog", "TraducaoLog", "1.7.2")]
+[BepInPlugin("fm27.ptbr.traducaolog", "TraducaoLog", Versao.Numero)]
 public class Plugin : BasePlugin
 {
     // Pasta dos arquivos de dados: a da DLL, se tiver dicionario.tsv, senão BepInEx/TraducaoLog.
