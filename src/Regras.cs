@@ -105,14 +105,14 @@ public static class Regras
 
     // Palavra de status que pede artigo: "endgame" no meio do texto, "escalação" no fim.
     private static readonly Regex _ctxRx = new(
-        @"(?<!\p{L})(?:(?<a>\p{L}[\w'-]*)(?:<[^>]*>)* )?(?<b>\p{L}[\w'-]*)(?:<[^>]*>)* (?<t>(?:<[^>]*>|[A-Za-z0-9+/]{24,}={0,2})*)(?<n>\p{Lu}[\w'.-]*(?:(?: (?:de |da |do |dos |das |e )?| - )[\p{Lu}0-9][\w'.-]*)*)", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50));
+        @"(?<!\p{L})(?:(?<a>" + Palavra + @")(?:<[^>]*>)* )?(?<b>" + Palavra + @")(?:<[^>]*>)* (?<t>" + Tags + @")(?<n>\p{Lu}[\w'.-]*(?:(?: (?:de |da |do |dos |das |e )?| - )[\p{Lu}0-9][\w'.-]*)*)", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50));
     /// <summary>
     /// Anchored at the start: optional leading tags, one headline word h, a space, optional tags or
     /// base64 t, then a capitalised name n. The name may continue with capitalised words joined by
     /// de/da/do/dos/das/e or " - ".
     /// </summary>
     private static readonly Regex _titleRx = new(
-        @"^(?<pre>(?:<[^>]*>)*)(?<h>\p{L}[\w'-]*)(?<mid>(?:<[^>]*>)* )(?<t>(?:<[^>]*>|[A-Za-z0-9+/]{24,}={0,2})*)(?<n>\p{Lu}[\w'.-]*(?:(?: (?:de |da |do |dos |das |e )?| - )[\p{Lu}0-9][\w'.-]*)*)", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50));
+        @"^(?<pre>(?:<[^>]*>)*)(?<h>" + Palavra + @")(?<mid>(?:<[^>]*>)* )(?<t>" + Tags + @")(?<n>\p{Lu}[\w'.-]*(?:(?: (?:de |da |do |dos |das |e )?| - )[\p{Lu}0-9][\w'.-]*)*)", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50));
     /// <summary>
     /// Per-text budget in milliseconds for the non-S rules. Zero or a negative value turns the
     /// check off in Estourou.
