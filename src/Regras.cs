@@ -394,7 +394,7 @@ public static class Regras
             // Copies the text up to group t, then appends the contracted article and a space. For
             // example, with "escalação" mapped to "do" and Y feminine, "escalação Y" becomes
             // "escalação da Y".
-            sb.Append(s, ultimo, mid.Index - ultimo).Append(Contrair(art, Feminino(m.Groups["n"].Value))).Append(' ');
+            sb.Append(s, ultimo, mid.Index - ultimo).Append(Contrair(art, Feminino(nome))).Append(' ');
             ultimo = mid.Index;
             // The search resumes after the whole match, so the same name is not processed twice.
             f = m.Index + m.Length;
@@ -444,7 +444,7 @@ public static class Regras
 
     /// <summary>R e S substituem direto, U poe o trecho em caixa alta, P troca os marcadores
     /// {do}, {no}... pelo artigo no genero do grupo "n".</summary>
-    private static string Aplicar1(string s, Regra r)
+    private static string AplicarRegra(string s, Regra r)
     {
         // R and S replace in the same way here. S differs only in running first in Calcular.
         if (r.Tipo == 'R' || r.Tipo == 'S') return r.Rx.Replace(s, r.Sub);
@@ -495,7 +495,7 @@ public static class Regras
         }
         try
         {
-            var novo = Aplicar1(cur, r);
+            var novo = AplicarRegra(cur, r);
             // The reference check skips the string compare in the common case. Uso counts only
             // real changes.
             if (!ReferenceEquals(novo, cur) && novo != cur)
