@@ -100,8 +100,7 @@ public class Plugin : BasePlugin
                 try
                 {
                     // Sem este callback os avisos de Regras não chegavam ao log.
-                    var logP = base.Log;
-                    Regras.Aviso = m => logP.LogWarning(m);
+                    Regras.Aviso = m => Log.LogWarning(m);
                     Regras.Carregar(Path.Combine(Dir, "regras.tsv"), Path.Combine(Dir, "generos.tsv"));
                     // Follows Regras.Ativo rather than forcing true, so rules stay off when
                     // loading did not activate them.
@@ -194,8 +193,7 @@ public class Plugin : BasePlugin
         {
             System.Reflection.MethodBase orig = args != null ? AccessTools.Method(t, metodo, args) : AccessTools.Method(t, metodo);
             if (orig == null) { Diag.Enqueue("FALHOU " + rotulo + ": metodo nao encontrado"); return; }
-            var postHm = new HarmonyMethod(patchType.GetMethod(postfix));
-            h.Patch(orig, postfix: postHm);
+            h.Patch(orig, postfix: new HarmonyMethod(patchType.GetMethod(postfix)));
             Diag.Enqueue("OK " + rotulo + " -> " + orig);
         }
         catch (Exception e) { Diag.Enqueue("FALHOU " + rotulo + ": " + e.GetType().Name + " " + e.Message); }
